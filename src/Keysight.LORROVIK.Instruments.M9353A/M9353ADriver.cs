@@ -383,8 +383,8 @@ namespace Keysight.ModularInstruments.KtM9353A
             int sampleCount = 256;
             double startFreq = -1 * ifBw / 2;
             double deltaFreq = ifBw / (sampleCount - 1);
-            double[] freqData = new double[sampleCount * 2];
-            double[] energyData = new double[sampleCount];
+            double[] magnitudeData = new double[sampleCount * 2];
+            double[] freqData = new double[sampleCount];
             IFrequencyConversionInfo freqConversionInfo;
             double normalizationFactor;
 
@@ -412,20 +412,20 @@ namespace Keysight.ModularInstruments.KtM9353A
             }
             for (int i = 0; i < sampleCount; i++)
             {
-                freqData[2 * i] = 20 * Math.Log10(platform
-                                                  .QueryFlatness(headIndex, res, (int)(startFreq + i * deltaFreq))
-                                                  .Mag());
+                magnitudeData[2 * i] = 20 * Math.Log10(platform
+                                                       .QueryFlatness(headIndex, res, (int)(startFreq + i * deltaFreq))
+                                                       .Mag());
             }
-            normalizationFactor = freqData[sampleCount];
+            normalizationFactor = magnitudeData[sampleCount];
             for (int i = 0; i < sampleCount; i++)
             {
-                freqData[2 * i] -= normalizationFactor;
+                magnitudeData[2 * i] -= normalizationFactor;
             }
             for (int i = 0; i < sampleCount; i++)
             {
-                energyData[i] = freqConversionInfo.IfFrequency + startFreq + i * deltaFreq;
+                freqData[i] = freqConversionInfo.IfFrequency + startFreq + i * deltaFreq;
             }
-            CalibrationCollection.Instance.AddPortCalData(clientId, logicalPath, new PortOffset(energyData, freqData));
+            CalibrationCollection.Instance.AddPortCalData(clientId, logicalPath, new PortOffset(freqData, magnitudeData));
 
             return freqConversionInfo;
         }
