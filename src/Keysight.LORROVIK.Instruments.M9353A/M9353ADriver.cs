@@ -129,7 +129,7 @@ namespace Keysight.ModularInstruments.KtM9353A
 
             if (UseTemperatureCompensation)
             {
-                DateTime d = lastMeasurement[headIndex] + TimeSpan.FromMinutes(5); ;
+                DateTime d = lastMeasurement[headIndex] + TimeSpan.FromMinutes(5);
                 if (DateTime.Now > d)
                 {
                     lastMeasurement[headIndex] = DateTime.Now;
@@ -232,7 +232,7 @@ namespace Keysight.ModularInstruments.KtM9353A
             }
 
 
-            rawADCreading = Convert.ToDouble(rawADCreading / 3 / 1000);
+            rawADCreading = rawADCreading / 3 / 1000;
 
 
             return rawADCreading;
