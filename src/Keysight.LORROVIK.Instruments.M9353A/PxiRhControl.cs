@@ -121,8 +121,7 @@ namespace Keysight.ModularInstruments.KtM9353A
 
         public void Close()
         {
-            string status = string.Empty;
-            SetDcPowerState(false, out status);
+            SetDcPowerState(false, out _);
 
             ClosePxiMicroCiu();
         }
@@ -179,11 +178,11 @@ namespace Keysight.ModularInstruments.KtM9353A
 
             if (driver != null)
             {
-                ((Keysight.KtM9353A.KtM9353A)driver).Close();
+                driver.Close();
                 driver = null;
             }
 
-            this.driver = new Keysight.KtM9353A.KtM9353A(resourceName, true, true, $"QueryInstrStatus=true, Simulate=false, DriverSetup= Model=, Trace=false");
+            this.driver = new Keysight.KtM9353A.KtM9353A(resourceName, true, true, "QueryInstrStatus=true, Simulate=false, DriverSetup= Model=, Trace=false");
             this.driverEx = new Keysight.KtM9353AEx.KtM9353AEx(((Keysight.KtM9353A.KtM9353A)driver).GetInstance());
 
             // Seeing initial failures trying to reset the driver. Add a small delay
