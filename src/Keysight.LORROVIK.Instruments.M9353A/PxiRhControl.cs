@@ -63,8 +63,8 @@ namespace Keysight.ModularInstruments.KtM9353A
             InitPxiDriver(visaResource);
 
             // Powerup the PXI module
-            var status = InitMicroCiuFunctions();
-            if (!status)
+            var needsService = InitMicroCiuFunctions();
+            if (!needsService)
             {
                 return;
             }
@@ -76,8 +76,8 @@ namespace Keysight.ModularInstruments.KtM9353A
             // Close and reconnect to the driver
             InitPxiDriver(visaResource);
             // Powerup attempt #2
-            status = InitMicroCiuFunctions();
-            if (!status)
+            needsService = InitMicroCiuFunctions();
+            if (!needsService)
             {
                 return;
             }
